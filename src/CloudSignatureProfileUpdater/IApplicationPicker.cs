@@ -1,0 +1,7 @@
+namespace Melmeto.CloudSignatureUpdateAgent.Auth
+{
+    internal interface IApplicationPicker
+    {
+        AzureApplication GetApplication(string region);
+    }
+}

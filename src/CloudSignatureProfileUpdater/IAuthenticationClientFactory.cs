@@ -1,0 +1,9 @@
+using Microsoft.Identity.Client;
+
+namespace Melmeto.CloudSignatureUpdateAgent.Auth
+{
+    internal interface IAuthenticationClientFactory
+    {
+        IPublicClientApplication CreateAuthClient(AzureApplication application);
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.Office.Interop.Word;
+
+namespace Melmeto.CloudSignatureUpdateAgent.Office
+{
+    internal interface IEmailOptions
+    {
+        IEmailSignature EmailSignature { get; }
+    }
+}

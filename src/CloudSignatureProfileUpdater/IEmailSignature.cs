@@ -1,0 +1,8 @@
+namespace Melmeto.CloudSignatureUpdateAgent.Office
+{
+    internal interface IEmailSignature
+    {
+        string NewMessageSignature { get; set; }
+        string ReplyMessageSignature { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Melmeto.CloudSignatureUpdateAgent.Download;
+
+namespace Melmeto.CloudSignatureUpdateAgent
+{
+    internal interface IMachineInfoProvider
+    {
+        MachineInfo GetMachineInfo();
+    }
+}

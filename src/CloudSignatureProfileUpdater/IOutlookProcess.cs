@@ -1,0 +1,9 @@
+namespace Melmeto.CloudSignatureUpdateAgent
+{
+    internal interface IOutlookProcess
+    {
+        bool IsRunning { get; }
+        int? OutlookProcessId { get; }
+
+    }
+}

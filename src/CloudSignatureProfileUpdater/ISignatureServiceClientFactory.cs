@@ -1,0 +1,7 @@
+namespace Melmeto.CloudSignatureUpdateAgent.Download
+{
+    internal interface ISignatureServiceClientFactory
+    {
+        ISignatureServiceClient CreateSignatureServiceClient(string signatureServiceUri);
+    }
+}

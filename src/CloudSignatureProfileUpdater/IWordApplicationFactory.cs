@@ -1,0 +1,7 @@
+namespace Melmeto.CloudSignatureUpdateAgent.Office
+{
+    internal interface IWordApplicationFactory
+    {
+        IWordApplication CreateWordApplication();
+    }
+}

@@ -1,0 +1,15 @@
+#region
+
+using System;
+
+#endregion
+
+namespace Melmeto.CloudSignatureUpdateAgent
+{
+    [Serializable]
+    internal sealed class OutlookNotInstalledException : Exception
+    {
+        public OutlookNotInstalledException(string message)
+            : base(message) { }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Windows.Input;
+
+namespace Melmeto.CloudSignatureUpdateAgent.UI
+{
+    internal sealed class RestartOutlookViewModel : ViewModel
+    {
+        public ICommand CancelCommand { get; }
+
+        public ICommand OkCommand { get; }
+
+        private void Cancel(object sender, ExecutedRoutedEventArgs e)
+        {
+            this.OnCloseDialog(false);
+        }
+
+        private void Ok(object sender, ExecutedRoutedEventArgs e)
+        {
+            this.OnCloseDialog(true);
+        }
+    }
+}
