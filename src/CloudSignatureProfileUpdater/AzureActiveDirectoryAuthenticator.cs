@@ -8,6 +8,7 @@ using Melmeto.CloudSignatureUpdateAgent.Download;
 using Melmeto.CloudSignatureUpdateAgent.Logging;
 using Microsoft.Identity.Client;
 using EventId = Melmeto.CloudSignatureUpdateAgent.Logging.EventId;
+using LogLevel = Melmeto.CloudSignatureUpdateAgent.Logging.LogLevel;
 using Resources = Melmeto.CloudSignatureUpdateAgent.Properties.Resources;
 
 namespace Melmeto.CloudSignatureUpdateAgent.Auth

@@ -314,7 +314,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
         private void ResetProfiles()
         {
-            IReadOnlyCollection<OutlookProfile> allProfiles = _registryEditor.GetOutlookProfiles(false);
+            IEnumerable<OutlookProfile> allProfiles = _registryEditor.GetOutlookProfiles(false);
             foreach (OutlookProfile profile in allProfiles)
             {
                 foreach (ProfileAddress address in profile.Addresses)

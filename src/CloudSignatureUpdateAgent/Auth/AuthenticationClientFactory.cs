@@ -16,6 +16,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Auth
             
             return PublicClientApplicationBuilder.Create(application.Id.ToString())
                 .WithRedirectUri(application.RedirectUri.ToString())
+                .WithAuthority(application.CommonAuthority)
                 .WithLogging((level, message, containsPii) => Trace.WriteLine($"{level}: {message}"))
                 .Build();
         }

@@ -5,6 +5,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Auth
     using System.Threading.Tasks;
     using Microsoft.Identity.Client;
     using Melmeto.CloudSignatureUpdateAgent.Logging;
+    using LogLevel = Melmeto.CloudSignatureUpdateAgent.Logging.LogLevel;
 
     internal sealed class AuthenticationContextFactory : IAuthenticationContextFactory
     {

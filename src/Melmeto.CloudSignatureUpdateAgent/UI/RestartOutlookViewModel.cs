@@ -4,6 +4,12 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
 {
     internal sealed class RestartOutlookViewModel : ViewModel
     {
+        public RestartOutlookViewModel()
+        {
+            CancelCommand = new Command(Cancel);
+            OkCommand = new Command(Ok);
+        }
+
         public ICommand CancelCommand { get; }
 
         public ICommand OkCommand { get; }

@@ -8,12 +8,12 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using Melmeto.CloudSignatureUpdateAgent.Auth;
-using Melmeto.CloudSignatureUpdateAgent.Deployment;
 using Melmeto.CloudSignatureUpdateAgent.Logging;
 using Melmeto.CloudSignatureUpdateAgent.Properties;
 using Melmeto.CloudSignatureUpdateAgent.Time;
 using Melmeto.CloudSignatureUpdateAgent.UI;
 using Microsoft.Identity.Client;
+using LogLevel = Melmeto.CloudSignatureUpdateAgent.Logging.LogLevel;
 
 namespace Melmeto.CloudSignatureUpdateAgent.Download
 {

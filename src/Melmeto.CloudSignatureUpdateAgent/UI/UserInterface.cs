@@ -1,0 +1,79 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows;
+
+namespace Melmeto.CloudSignatureUpdateAgent.UI
+{
+    /// <summary>
+    /// The agent's dialogs in WPF. The agent calls them from background threads: each dialog runs on an STA thread of its own.
+    /// </summary>
+    internal sealed class UserInterface : IUserInterface
+    {
+        private Action _closeSignInWindow;
+
+        private static T ShowOnStaThread<T>(Func<T> showDialog)
+        {
+            T result = default(T);
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    result = showDialog();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null)
+            {
+                ExceptionDispatchInfo.Capture(error).Throw();
+            }
+
+            return result;
+        }
+
+        public MessageBoxResult ShowMessageBox(string message)
+        {
+            return ShowOnStaThread(() => MessageBox.Show(message, Properties.UI.Title));
+        }
+
+        public void ShowOutlookRestartPrompt()
+        {
+            ShowOnStaThread(() => new RestartOutlookWindow(new RestartOutlookViewModel()).ShowDialog());
+        }
+
+        /// <returns><c>true</c> when the user chose to sign in; <c>false</c> for later, or when the window was closed.</returns>
+        public bool ShowSignInWindow(string smtpAddress)
+        {
+            return ShowOnStaThread(() =>
+            {
+                var window = new SignInWindow(smtpAddress);
+                _closeSignInWindow = () => window.Dispatcher.Invoke(window.Close);
+                try
+                {
+                    return window.ShowDialog() == true;
+                }
+                finally
+                {
+                    _closeSignInWindow = null;
+                }
+            });
+        }
+
+        public void CloseSignInWindow()
+        {
+            _closeSignInWindow?.Invoke();
+        }
+
+        public bool ShowSignedInWindow()
+        {
+            return ShowOnStaThread(() => MessageBox.Show(Properties.UI.SignedIn, Properties.UI.Title)) == MessageBoxResult.OK;
+        }
+    }
+}
