@@ -13,8 +13,9 @@ namespace Melmeto.CloudSignatureUpdateAgent.FileSystem
         /// </summary>
         public void CopyDirectory(string sourceDirectory, string destinationDirectory)
         {
+            string[] files = System.IO.Directory.GetFiles(sourceDirectory);
             System.IO.Directory.CreateDirectory(destinationDirectory);
-            foreach (string file in System.IO.Directory.GetFiles(sourceDirectory))
+            foreach (string file in files)
             {
                 string destination = Path.Combine(destinationDirectory, Path.GetFileName(file));
                 if (System.IO.File.Exists(destination))
