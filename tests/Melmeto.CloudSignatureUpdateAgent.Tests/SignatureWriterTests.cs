@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Mail;
 using System.Net.Http;
 using System.Threading;
@@ -66,6 +67,20 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
             Assert.Contains("\"Profile\":\"jane@contoso.com\"", File.ReadAllText(Path.Combine(_directory, "Contoso_files", "MelmetoMetadata.txt")));
             Assert.Equal(id, await writer.GetSignatureIdAsync("Contoso", CancellationToken.None));
             Assert.Null(await writer.GetSignatureIdAsync("Unknown", CancellationToken.None));
+        }
+
+        [Theory]
+        [InlineData(false, new[] { "Mine.htm" })]
+        [InlineData(true, new string[0])]
+        public async Task ClearingRemovesTheAgentsSignaturesAndTheOthersOnlyWhenAsked(bool removeExistingSignatures, string[] left)
+        {
+            SignatureWriter writer = CreateWriter();
+            await writer.WriteSignaturesAsync(new MailAddress("jane@contoso.com"), new[] { CreateSignature(Guid.NewGuid(), "Contoso") }, CancellationToken.None);
+            File.WriteAllText(Path.Combine(_directory, "Mine.htm"), "mine");
+
+            await writer.ClearSignaturesAsync(removeExistingSignatures, CancellationToken.None);
+
+            Assert.Equal(left, Directory.GetFileSystemEntries(_directory).Select(Path.GetFileName));
         }
     }
 }
