@@ -184,7 +184,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 }
                 else
                 {
-                    Trace.TraceInformation("Not setting default signatures with Word because Outlook is running.");
+                    Trace.TraceInformation("Not setting default signatures with Word because Outlook is not running.");
                 }
 
                 if (!commonSet)
