@@ -149,23 +149,26 @@ namespace Melmeto.CloudSignatureUpdateAgent
             try
             {
                 Trace.TraceInformation("Getting image dimensions for {0}", uri);
-                HttpResponseMessage response = await _httpClient.SendAsync(
-                    new HttpRequestMessage(HttpMethod.Get, uri),
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, uri))
+                using (HttpResponseMessage response = await _httpClient.SendAsync(
+                    request,
                     HttpCompletionOption.ResponseHeadersRead,
-                    cancel).ConfigureAwait(false);
-                if (!response.IsSuccessStatusCode)
+                    cancel).ConfigureAwait(false))
                 {
-                    Trace.TraceWarning("Unable to get image dimensions for {0}. {1} {2}",
-                        uri, (int)response.StatusCode, response.StatusCode);
-                    return null;
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        Trace.TraceWarning("Unable to get image dimensions for {0}. {1} {2}",
+                            uri, (int)response.StatusCode, response.StatusCode);
+                        return null;
+                    }
+                    if (response.Content == null)
+                    {
+                        Trace.TraceWarning("Unable to get image dimensions for {0}. No content.", uri);
+                        return null;
+                    }
+                    byte[] bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    return GetImageDimensions(bytes);
                 }
-                if (response.Content == null)
-                {
-                    Trace.TraceWarning("Unable to get image dimensions for {0}. No content.", uri);
-                    return null;
-                }
-                byte[] bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                return GetImageDimensions(bytes);
             }
             catch (OperationCanceledException ex)
             when (!cancel.IsCancellationRequested)

@@ -160,15 +160,13 @@ namespace Melmeto.CloudSignatureUpdateAgent
                             string currentReply = signature.ReplyMessageSignature;
                             originalNewSignature = currentNew;
 
-                            changedCommonNew = numChangeCommonNew ||
-                                               string.Equals(currentNew, _registryEditor.DuplicateCommonNewSignature);
+                            changedCommonNew = numChangeCommonNew;
                             if (changedCommonNew)
                             {
                                 signature.NewMessageSignature = defaultNew;
                             }
 
-                            changedCommonReply = numChangeCommonReply ||
-                                                 string.Equals(currentReply, _registryEditor.DuplicateCommonReplySignature);
+                            changedCommonReply = numChangeCommonReply;
                             if (changedCommonReply)
                             {
                                 signature.ReplyMessageSignature = defaultReply;

@@ -1,3 +1,5 @@
+using System.Linq;
+using Melmeto.CloudSignatureUpdateAgent.Download;
 using Xunit;
 
 namespace Melmeto.CloudSignatureUpdateAgent.Tests
@@ -30,6 +32,24 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
             Assert.Equal("Mine", Value(MailSettings, "Melmeto.Duplicate.NewSignature"));
             Assert.Equal(outlookRuns ? "Contoso" : null, office.NewMessageSignature);
             Assert.Equal(outlookRuns ? "Contoso reply" : null, office.ReplyMessageSignature);
+        }
+
+        [Fact]
+        public void LeavesTheUsersOwnDefaultsInWordWhenTheServiceSetsNone()
+        {
+            Registry.AddProfile("Outlook", "jane@contoso.com");
+            Registry.CurrentUser.OpenSubKey(MailSettings, true).SetValue("NewSignature", "Mine");
+            Registry.CurrentUser.OpenSubKey(MailSettings, true).SetValue("ReplySignature", "Mine short");
+            var office = new FakeOffice { IsRunning = true, NewMessageSignature = "Mine", ReplyMessageSignature = "Mine short" };
+            var editor = new OutlookSettingsEditor(RegistryEditor, office, office);
+            OutlookProfile profile = ProfileWithSignatures("Contoso", "Contoso reply");
+            profile.Addresses.Single().Settings = new SignatureOutlookSettings(null, null, true, 0, false, false);
+
+            Assert.False(editor.SetOutlookSettings(profile, false));
+
+            Assert.Equal("Mine", office.NewMessageSignature);
+            Assert.Equal("Mine short", office.ReplyMessageSignature);
+            Assert.Equal("Mine", Value(MailSettings, "NewSignature"));
         }
     }
 }

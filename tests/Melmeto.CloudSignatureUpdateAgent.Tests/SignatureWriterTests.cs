@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 using System.Net.Http;
 using System.Threading;
@@ -81,6 +82,36 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
             await writer.ClearSignaturesAsync(removeExistingSignatures, CancellationToken.None);
 
             Assert.Equal(left, Directory.GetFileSystemEntries(_directory).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public async Task ReleasesTheAnswerOfAnImageServerThatFails()
+        {
+            Directory.CreateDirectory(_directory);
+            var content = new WatchedContent();
+            FakeHttp http = new FakeHttp().On("http://images.contoso.com/logo.png",
+                _ => new HttpResponseMessage(HttpStatusCode.NotFound) { Content = content });
+
+            string html = await new HtmlImageResizer(http.Client).EnsureExplicitImageDimensionsAsync(
+                _directory, "<img src=\"http://images.contoso.com/logo.png\">", CancellationToken.None);
+
+            Assert.DoesNotContain("width", html);
+            Assert.True(content.Disposed);
+        }
+
+        private sealed class WatchedContent : StringContent
+        {
+            public WatchedContent() : base("Not found")
+            {
+            }
+
+            public bool Disposed { get; private set; }
+
+            protected override void Dispose(bool disposing)
+            {
+                Disposed = true;
+                base.Dispose(disposing);
+            }
         }
     }
 }
