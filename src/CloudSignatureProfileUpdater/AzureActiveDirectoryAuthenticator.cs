@@ -75,7 +75,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Auth
                                     sender));
                             return authResult;
                         }
-                        catch
+                        catch (MsalUiRequiredException)
                         {
                             // try next account
                         }

@@ -18,9 +18,12 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 AND Manufacturer != 'Microsoft'
                 AND NOT PNPDeviceID LIKE 'ROOT\\%'"))
                 {
-                    return adapters.Get().Cast<ManagementObject>()
-                        .Select(nic => nic["MACAddress"].ToString())
-                        .ToArray();
+                    using (ManagementObjectCollection nics = adapters.Get())
+                    {
+                        return nics.Cast<ManagementObject>()
+                            .Select(nic => { using (nic) return nic["MACAddress"].ToString(); })
+                            .ToArray();
+                    }
                 }
             }
             catch

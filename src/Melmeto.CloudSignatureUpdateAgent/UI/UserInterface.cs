@@ -54,7 +54,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
             return ShowOnStaThread(() =>
             {
                 var window = new SignInWindow(smtpAddress);
-                _closeSignInWindow = () => window.Dispatcher.Invoke(window.Close);
+                _closeSignInWindow = () => window.Dispatcher.BeginInvoke(new Action(window.Close));
                 try
                 {
                     return window.ShowDialog() == true;

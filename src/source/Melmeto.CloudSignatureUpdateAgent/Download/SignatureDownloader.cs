@@ -485,9 +485,11 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                                 azureApp, sender, cancel)
                                 .ConfigureAwait(false);
                         }
-                        catch (Exception exc) when (IsNetworkUnavailable(exc))
+                        catch (Exception exc) when (IsNetworkUnavailable(exc) || exc is MsalClientException ||
+                                                    exc is OperationCanceledException)
                         {
                             // Don't retry if the error indicates that the network is unavailable.
+                            // Client errors go to the retry strategy; cancellation ends the sign-in.
                             throw;
                         }
                         catch
