@@ -157,7 +157,6 @@ namespace Melmeto.CloudSignatureUpdateAgent
                         {
                             IEmailSignature signature = wordApplication.EmailOptions.EmailSignature;
                             string currentNew = signature.NewMessageSignature;
-                            string currentReply = signature.ReplyMessageSignature;
                             originalNewSignature = currentNew;
 
                             changedCommonNew = numChangeCommonNew;
