@@ -10,7 +10,9 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
     /// </summary>
     internal sealed class UserInterface : IUserInterface
     {
+        private readonly object _signInWindowLock = new object();
         private Action _closeSignInWindow;
+        private bool _signInWindowClosed;
 
         private static T ShowOnStaThread<T>(Func<T> showDialog)
         {
@@ -51,10 +53,19 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
         /// <returns><c>true</c> when the user chose to sign in; <c>false</c> for later, or when the window was closed.</returns>
         public bool ShowSignInWindow(string smtpAddress)
         {
+            _signInWindowClosed = false;
             return ShowOnStaThread(() =>
             {
                 var window = new SignInWindow(smtpAddress);
-                _closeSignInWindow = () => window.Dispatcher.BeginInvoke(new Action(window.Close));
+                lock (_signInWindowLock)
+                {
+                    _closeSignInWindow = () => window.Dispatcher.BeginInvoke(new Action(window.Close));
+                    if (_signInWindowClosed)
+                    {
+                        // Closed while the window was being created: the close runs once the dialog shows.
+                        _closeSignInWindow();
+                    }
+                }
                 try
                 {
                     return window.ShowDialog() == true;
@@ -68,7 +79,11 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
 
         public void CloseSignInWindow()
         {
-            _closeSignInWindow?.Invoke();
+            lock (_signInWindowLock)
+            {
+                _signInWindowClosed = true;
+                _closeSignInWindow?.Invoke();
+            }
         }
 
         public bool ShowSignedInWindow()
