@@ -38,7 +38,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
         private async Task EnsureExplicitImageDimensionsAsync(Uri signaturesDirectory,
             IHtmlImageElement image, CancellationToken cancel)
         {
-            Uri uri = Uri.TryCreate(image.GetAttribute("src"), UriKind.RelativeOrAbsolute, out uri) ? uri : null;
+            Uri.TryCreate(image.GetAttribute("src"), UriKind.RelativeOrAbsolute, out Uri uri);
             double? htmlWidth;
             double? htmlHeight;
             // if widthAttr/heightAttr return null, then width/height are missing, otherwise they're valid

@@ -134,8 +134,8 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
             Trace.TraceInformation("Clearing common mail settings.");
             _registryEditor.ClearCommonMailSettings();
-            bool numChangeCommonNew = !string.IsNullOrEmpty(defaultNew);
-            bool numChangeCommonReply = !string.IsNullOrEmpty(defaultReply);
+            bool hasDefaultNew = !string.IsNullOrEmpty(defaultNew);
+            bool hasDefaultReply = !string.IsNullOrEmpty(defaultReply);
 
             string originalNewSignature = string.Empty;
             bool changedCommonNew = false;
@@ -156,16 +156,15 @@ namespace Melmeto.CloudSignatureUpdateAgent
                         using (IWordApplication wordApplication = _wordApplicationFactory.CreateWordApplication())
                         {
                             IEmailSignature signature = wordApplication.EmailOptions.EmailSignature;
-                            string currentNew = signature.NewMessageSignature;
-                            originalNewSignature = currentNew;
+                            originalNewSignature = signature.NewMessageSignature;
 
-                            changedCommonNew = numChangeCommonNew;
+                            changedCommonNew = hasDefaultNew;
                             if (changedCommonNew)
                             {
                                 signature.NewMessageSignature = defaultNew;
                             }
 
-                            changedCommonReply = numChangeCommonReply;
+                            changedCommonReply = hasDefaultReply;
                             if (changedCommonReply)
                             {
                                 signature.ReplyMessageSignature = defaultReply;
@@ -186,9 +185,9 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
                 if (!commonSet)
                 {
-                    changedCommonNew = numChangeCommonNew &&
+                    changedCommonNew = hasDefaultNew &&
                                        !string.Equals(_registryEditor.CommonNewSignature, defaultNew);
-                    changedCommonReply = numChangeCommonReply &&
+                    changedCommonReply = hasDefaultReply &&
                                          !string.Equals(_registryEditor.CommonReplySignature, defaultReply);
                     Trace.TraceInformation(
                         "Common default signatures were not set by Word. Change common new: {0}, Change common reply: {1}",
@@ -208,7 +207,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 }
             }
 
-            bool changedProfileNew = numChangeCommonNew && !string.Equals(_registryEditor.GetProfileNewSignature(profile, address), defaultNew);
+            bool changedProfileNew = hasDefaultNew && !string.Equals(_registryEditor.GetProfileNewSignature(profile, address), defaultNew);
             if (changedProfileNew)
             {
                 Trace.TraceInformation("Changing profile default new signature for {0} to '{1}'", address, defaultNew);
@@ -219,7 +218,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 Trace.TraceInformation("Profile default new signature for {0} should not be changed.", address);
             }
 
-            bool changedProfileReply = numChangeCommonReply && !string.Equals(_registryEditor.GetProfileReplySignature(profile, address), defaultReply);
+            bool changedProfileReply = hasDefaultReply && !string.Equals(_registryEditor.GetProfileReplySignature(profile, address), defaultReply);
             if (changedProfileReply)
             {
                 Trace.TraceInformation("Changing profile default reply signature for {0} to '{1}'",

@@ -90,16 +90,16 @@ namespace Melmeto.CloudSignatureUpdateAgent
                     if (!defaultReplyId.HasValue)
                     {
                         Trace.TraceInformation("No new default reply signature was set for {0}", address.Address);
-                        var defaultNewName = _settingsEditor.GetDefaultReplyName(profile, address.Address);
-                        if (defaultNewName != null)
+                        var defaultReplyName = _settingsEditor.GetDefaultReplyName(profile, address.Address);
+                        if (defaultReplyName != null)
                         {
                             defaultReplyId = await _signatureWriter
-                                .GetSignatureIdAsync(defaultNewName, cancel)
+                                .GetSignatureIdAsync(defaultReplyName, cancel)
                                 .ConfigureAwait(false);
 
                             if (defaultReplyId.HasValue)
                             {
-                                Trace.TraceInformation("Current default reply signature for {0} is '{1}', which matches to {2}", address.Address, defaultNewName, defaultReplyId);
+                                Trace.TraceInformation("Current default reply signature for {0} is '{1}', which matches to {2}", address.Address, defaultReplyName, defaultReplyId);
                             }
                         }
                     }
@@ -138,11 +138,11 @@ namespace Melmeto.CloudSignatureUpdateAgent
                     .SelectMany(p => p.Addresses)
                     .Where(a => a.CanHaveDefaultSignatures)
                     .Select(a => a.Address));
-            bool singleMode = uniqueAddresses.Count > 1;
+            bool multiProfile = uniqueAddresses.Count > 1;
             bool requireRestart = false;
             foreach (var profile in cloudSettingsProfiles)
             {
-                requireRestart |= _settingsEditor.SetOutlookSettings(profile, singleMode);
+                requireRestart |= _settingsEditor.SetOutlookSettings(profile, multiProfile);
             }
 
             if (requireRestart)

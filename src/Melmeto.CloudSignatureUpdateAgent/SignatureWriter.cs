@@ -116,7 +116,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
             {
                 browsingContext.Active = dom;
 
-                bool animateVmlImageShapeType = true;
+                bool addVmlImageShapeType = true;
                 foreach (IHtmlImageElement image in dom.Images.ToArray())
                 {
                     string src = image.GetAttribute("src");
@@ -127,7 +127,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
                     List<INode> nodesInsteadOfImage = new List<INode>();
 
-                    if (animateVmlImageShapeType)
+                    if (addVmlImageShapeType)
                     {
                         IElement shapeType = dom.CreateElement(NamespaceVml, "v:shapetype");
                         shapeType.SetAttribute("id", "_x0000_t75");
@@ -171,7 +171,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
                     // Replace image with VML shape.
                     image.Replace(nodesInsteadOfImage.ToArray());
-                    animateVmlImageShapeType = false;
+                    addVmlImageShapeType = false;
                 }
 
                 StringBuilder stringBuilder = new StringBuilder();
@@ -196,7 +196,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
             foreach (char character in text)
             {
-                if (character >= '\x0020' && character <= '\x007E')
+                if (character >= FirstPrintableChar && character <= LastPrintableChar)
                 {
                     if (character == '\\' || character == '{' || character == '}')
                     {
@@ -275,9 +275,9 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 this.DeleteFile(file);
             }
 
-            foreach (string path2 in _fileSystem.Directory.GetDirectories(path))
+            foreach (string directory in _fileSystem.Directory.GetDirectories(path))
             {
-                this.DeleteDirectory(path2);
+                this.DeleteDirectory(directory);
             }
         }
 

@@ -286,7 +286,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                 return AddressStatus.Skipped;
             }
 
-            var location = await GetSigntureServiceLocationAsync(
+            var location = await GetSignatureServiceLocationAsync(
                 domain, 
                 region, 
                 cancel).ConfigureAwait(false);
@@ -445,7 +445,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
             }
         }
 
-        private async Task<string> GetSigntureServiceLocationAsync(
+        private async Task<string> GetSignatureServiceLocationAsync(
             string domain,
             string region,
             CancellationToken cancel)
@@ -547,15 +547,13 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                         Trace.TraceInformation("Downloading signatures for {0}.",
                             request.Sender);
 
-                        const AddressStatus downloadedFromServer = AddressStatus.DownloadedFromServer;
-
                         var result = await client.GetSignaturesAsync(
                             request,
                             authResult.AccessToken,
                             cancel)
                             .ConfigureAwait(false);
 
-                        return Tuple.Create(downloadedFromServer, result);
+                        return Tuple.Create(AddressStatus.DownloadedFromServer, result);
                     }
                     catch (HttpStatusCodeException exception)
                         when (exception.StatusCode == HttpStatusCode.NotFound)
@@ -661,11 +659,11 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                         return false;
                     }
 
-                    if (exception is HttpServiceUnavailableException serviceUnvailableException)
+                    if (exception is HttpServiceUnavailableException serviceUnavailableException)
                     {
-                        if (serviceUnvailableException.RetryAfter?.Delta != null)
+                        if (serviceUnavailableException.RetryAfter?.Delta != null)
                         {
-                            delay = serviceUnvailableException.RetryAfter.Delta.Value;
+                            delay = serviceUnavailableException.RetryAfter.Delta.Value;
 
                             if (delay < TimeSpan.Zero)
                             {
@@ -675,9 +673,9 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                             return true;
                         }
 
-                        if (serviceUnvailableException.RetryAfter?.Date != null)
+                        if (serviceUnavailableException.RetryAfter?.Date != null)
                         {
-                            delay = serviceUnvailableException.RetryAfter.Date.Value - _time.UtcNow;
+                            delay = serviceUnavailableException.RetryAfter.Date.Value - _time.UtcNow;
 
                             if (delay < TimeSpan.Zero)
                             {
